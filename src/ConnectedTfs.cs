@@ -86,6 +86,13 @@ namespace selsanex.TFSConnector
 
         public void ChangeBranch(ConnectedTfsInformation cTfsInfo)
         {
+            var client = connectedClientsList.Find(tempnci => tempnci.ServerUrl == cTfsInfo.ServerUrl && tempnci.ProjectName == cTfsInfo.ProjectName);
+            if (client == null)
+            {
+                return;
+            }
+            client.BranchServerPath = cTfsInfo.BranchServerPath;
+            client.BranchLocalPath = cTfsInfo.BranchLocalPath;
         }
 
         public bool Exist(string serverUrl, string projectName, string workingPath)

@@ -43,7 +43,8 @@ namespace selsanex.TFSConnector {
     Canceled,
     NoMergeRelationShip,
     MergeFailure,
-    ExternalNotConfigured
+    ExternalNotConfigured,
+    OK
   }
 
   public enum ResultCheckLanguage {

@@ -370,7 +370,7 @@ namespace selsanex.TFSConnector
             string mergedFileName = conflict.MergedFileName;
             // The edited yours copy is the merge result; it is converted back to OEM bytes before
             // it replaces the merged file.
-            string oem4 = File.ReadAllText(path);
+            string oem4 = File.ReadAllText(path, Encoding.Default);
             byte[] bytes = UnicodeToOem(oem4);
             File.WriteAllBytes(mergedFileName, bytes);
             return ResultConflictSolve.Saved;
@@ -1488,18 +1488,7 @@ namespace selsanex.TFSConnector
                 var workItemCollection = workItemStore.Query(strQuery, new Hashtable { { "project", cTfsInfo.ProjectName } });
                 foreach (WorkItem item in workItemCollection)
                 {
-                    if (!string.IsNullOrEmpty(type) && item.Type.Name == type)
-                    {
-                        if (!string.IsNullOrEmpty(state) && item.State == state)
-                        {
-                            resultItems.Add(item);
-                        }
-                        else
-                        {
-                            resultItems.Add(item);
-                        }
-                    }
-                    else
+                    if ((string.IsNullOrEmpty(type) || item.Type.Name == type) && (string.IsNullOrEmpty(state) || item.State == state))
                     {
                         resultItems.Add(item);
                     }
@@ -1820,7 +1809,7 @@ namespace selsanex.TFSConnector
                 var actualText = File.ReadAllText(cTfsInfo.LanguagePath);
                 int actualLanguageID;
                 int.TryParse(actualText, out actualLanguageID);
-                return actualLanguageID == languageID ? ResultCheckLanguage.LanguageEqual : ResultCheckLanguage.LanguageUnequal;
+                return actualLanguageID == languageID ? ResultCheckLanguage.LanguageOk : ResultCheckLanguage.LanguageUnequal;
             }
             catch
             {
