@@ -72,8 +72,16 @@ namespace TFSConnector.Tests
         public Workspace SecondUser(out string mainFolder)
         {
             mainFolder = Path.Combine(Root, "second");
-            var workspace = Vcs.CreateWorkspace("Second", "second");
-            workspace.CreateMapping(new WorkingFolder("$/Nav/MAIN", mainFolder));
+            Workspace workspace;
+            try
+            {
+                workspace = Vcs.GetWorkspace("Second", "second");
+            }
+            catch (VersionControlException)
+            {
+                workspace = Vcs.CreateWorkspace("Second", "second");
+                workspace.CreateMapping(new WorkingFolder("$/Nav/MAIN", mainFolder));
+            }
             workspace.Get();
             return workspace;
         }
