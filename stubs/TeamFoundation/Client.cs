@@ -21,11 +21,8 @@ namespace Microsoft.TeamFoundation.Client
 
         public TfsTeamProjectCollection(Uri uri)
         {
-            Uri = uri;
             Server = TfsServer.Open(uri.IsFile ? uri.LocalPath : uri.OriginalString);
         }
-
-        public Uri Uri { get; private set; }
 
         public object GetService(Type serviceType)
         {

@@ -51,7 +51,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public int Id;
         public string Owner;
         public string Comment;
-        public DateTime Date;
         public readonly List<string> Paths = new List<string>();
         public readonly List<WorkItem> WorkItems = new List<WorkItem>();
     }
@@ -107,9 +106,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         {
             if (Same(path, folder))
                 return true;
-            if (recursion == RecursionType.None || !path.StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase))
-                return false;
-            return recursion == RecursionType.Full || path.IndexOf('/', folder.Length + 1) < 0;
+            return recursion == RecursionType.Full && path.StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -224,7 +221,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public ChangesetData NewChangeset(string owner, string comment)
         {
-            var changeset = new ChangesetData { Id = Latest + 1, Owner = owner, Comment = comment, Date = DateTime.Now };
+            var changeset = new ChangesetData { Id = Latest + 1, Owner = owner, Comment = comment };
             Changesets.Add(changeset);
             return changeset;
         }

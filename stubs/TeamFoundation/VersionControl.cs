@@ -13,8 +13,8 @@ using Microsoft.TeamFoundation.WorkItemTracking.Client;
 
 namespace Microsoft.TeamFoundation.VersionControl.Client
 {
-    public enum RecursionType { None, OneLevel, Full }
-    public enum DeletedState { NonDeleted, Deleted, Any }
+    public enum RecursionType { None, Full }
+    public enum DeletedState { NonDeleted }
     public enum ItemType { Any, Folder, File }
     [Flags] public enum GetOptions { None = 0, Overwrite = 1, GetAll = 2 }
     public enum LockLevel { None }
@@ -22,8 +22,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     public enum LabelChildOption { Fail }
     public enum Resolution { None, AcceptMerge }
     [Flags] public enum CheckinEvaluationOptions { All = 7 }
-    [Flags] public enum ChangeType { None = 0, Add = 1, Edit = 2, Delete = 4, Branch = 8, Merge = 16 }
-    public enum WorkItemCheckinAction { None, Resolve, Associate }
+    [Flags] internal enum ChangeType { None = 0, Add = 1, Edit = 2, Delete = 4, Branch = 8, Merge = 16 }
+    public enum WorkItemCheckinAction { Associate, Resolve }
 
     public class VersionControlException : Exception
     {
@@ -118,8 +118,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             RecursionType = recursionType;
         }
 
-        public string Item { get; private set; }
-        public RecursionType RecursionType { get; private set; }
+        internal string Item { get; private set; }
+        internal RecursionType RecursionType { get; private set; }
 
         public static ItemSpec[] FromStrings(string[] items, RecursionType recursion)
         {
@@ -133,12 +133,10 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         {
             ItemSpec = itemSpec;
             Version = version;
-            Exclude = exclude;
         }
 
-        public ItemSpec ItemSpec { get; private set; }
-        public VersionSpec Version { get; private set; }
-        public bool Exclude { get; private set; }
+        internal ItemSpec ItemSpec { get; private set; }
+        internal VersionSpec Version { get; private set; }
     }
 
     public class Item
@@ -147,7 +145,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public string ServerItem { get; internal set; }
         public int ItemId { get; internal set; }
-        public int ChangesetId { get; internal set; }
 
         public void DownloadFile(string localFileName)
         {
@@ -169,7 +166,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public string LocalItem { get; internal set; }
         public string SourceServerItem { get; internal set; }
         public int ItemId { get; internal set; }
-        public ItemType ItemType { get; internal set; }
     }
 
     public class PendingChange
@@ -180,12 +176,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public string ServerItem { get; internal set; }
         public string LocalItem { get; internal set; }
-        public ChangeType ChangeType { get; internal set; }
+        internal ChangeType ChangeType;
     }
 
     public class PendingSet
     {
-        public string Name { get; internal set; }
         public string OwnerName { get; internal set; }
         public PendingChange[] PendingChanges { get; internal set; }
     }
@@ -205,13 +200,13 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             LocalItem = localItem;
         }
 
-        public string ServerItem { get; private set; }
-        public string LocalItem { get; private set; }
+        internal string ServerItem { get; private set; }
+        internal string LocalItem { get; private set; }
     }
 
     public class TeamProject
     {
-        public string Name { get; internal set; }
+        internal string Name { get; set; }
         /// <summary>
         /// An administrator's setting of the team project.
         /// </summary>
@@ -231,7 +226,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public int ChangesetId { get { return data.Id; } }
         public string Owner { get { return data.Owner; } }
-        public DateTime CreationDate { get { return data.Date; } }
         public WorkItem[] WorkItems { get { return data.WorkItems.ToArray(); } }
         public string Comment { get; set; }
 
@@ -260,13 +254,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public string Name { get { return Data.Name; } }
         public string Scope { get { return Data.Scope; } }
-        public string OwnerName { get { return Data.Owner; } }
         public string Comment { get { return Data.Comment; } }
     }
 
     public class BranchRelative
     {
-        public Item BranchFromItem { get; internal set; }
         public Item BranchToItem { get; internal set; }
     }
 
@@ -284,8 +276,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             CheckinAction = checkinAction;
         }
 
-        public WorkItem WorkItem { get; private set; }
-        public WorkItemCheckinAction CheckinAction { get; private set; }
+        internal WorkItem WorkItem { get; private set; }
+        internal WorkItemCheckinAction CheckinAction { get; private set; }
     }
 
     public class CheckinNote
@@ -322,7 +314,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// </summary>
         internal int? ResolvedBase;
 
-        public string ServerItem { get { return TargetItem; } }
         public string BaseServerItem { get; internal set; }
         public int BaseVersion { get; internal set; }
         public string TheirServerItem { get; internal set; }
@@ -404,7 +395,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             var version = item.At(cs);
             if (version == null || version.Deleted)
                 return null;
-            return new Item { ServerItem = item.Path, ItemId = item.Id, ChangesetId = version.Changeset, Content = version.Content };
+            return new Item { ServerItem = item.Path, ItemId = item.Id, Content = version.Content };
         }
 
         /// <summary>
@@ -419,7 +410,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             {
                 var changes = workspace.Pending.Where(change => serverPaths.Any(path => Paths.IsUnder(change.ServerItem, path, recursion))).ToArray();
                 if (changes.Length > 0)
-                    sets.Add(new PendingSet { Name = workspace.Name, OwnerName = workspace.OwnerName, PendingChanges = changes });
+                    sets.Add(new PendingSet { OwnerName = workspace.OwnerName, PendingChanges = changes });
             }
             return sets.ToArray();
         }
@@ -456,12 +447,12 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             if (serverPath == null)
                 return new ExtendedItem[0];
             var items = server.Under(serverPath, spec.RecursionType, server.Latest).Where(item => item.Is(itemType))
-                .Select(item => new ExtendedItem { SourceServerItem = item.Path, ItemId = item.Id, ItemType = item.IsFolder ? ItemType.Folder : ItemType.File, LocalItem = workspace == null ? null : workspace.MapToLocal(item.Path) })
+                .Select(item => new ExtendedItem { SourceServerItem = item.Path, ItemId = item.Id, LocalItem = workspace == null ? null : workspace.MapToLocal(item.Path) })
                 .ToList();
             if (workspace != null)
                 items.AddRange(workspace.Pending.Where(change => change.ChangeType == ChangeType.Add && Paths.IsUnder(change.ServerItem, serverPath, spec.RecursionType)
                         && (itemType == ItemType.Any || (itemType == ItemType.Folder) == change.IsFolder) && !items.Any(item => Paths.Same(item.SourceServerItem, change.ServerItem)))
-                    .Select(change => new ExtendedItem { SourceServerItem = change.ServerItem, LocalItem = change.LocalItem, ItemType = change.IsFolder ? ItemType.Folder : ItemType.File }));
+                    .Select(change => new ExtendedItem { SourceServerItem = change.ServerItem, LocalItem = change.LocalItem }));
             return items.ToArray();
         }
 
@@ -496,14 +487,13 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         /// </summary>
         public BranchHistoryTreeItem[][] GetBranchHistory(ItemSpec[] itemSpecs, VersionSpec version)
         {
-            return itemSpecs.Select(spec => new[] { branchNode(Server.ToServer(spec.Item, null), null) }).ToArray();
+            return itemSpecs.Select(spec => new[] { branchNode(Server.ToServer(spec.Item, null)) }).ToArray();
         }
 
-        private BranchHistoryTreeItem branchNode(string serverPath, string from)
+        private BranchHistoryTreeItem branchNode(string serverPath)
         {
-            var children = Server.Branches.Where(branch => Paths.Same(branch.Source, serverPath)).Select(branch => branchNode(branch.Target, serverPath)).ToList();
-            var relative = new BranchRelative { BranchToItem = new Item { ServerItem = serverPath }, BranchFromItem = from == null ? null : new Item { ServerItem = from } };
-            return new BranchHistoryTreeItem { Relative = relative, Children = children };
+            var children = Server.Branches.Where(branch => Paths.Same(branch.Source, serverPath)).Select(branch => branchNode(branch.Target)).ToList();
+            return new BranchHistoryTreeItem { Relative = new BranchRelative { BranchToItem = new Item { ServerItem = serverPath } }, Children = children };
         }
 
         public VersionControlLabel[] QueryLabels(string labelName, string labelScope, string owner, bool includeItems)

@@ -36,13 +36,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             OwnerName = owner;
         }
 
-        public string Name { get; private set; }
-        public string OwnerName { get; private set; }
-
-        public WorkingFolder[] Folders
-        {
-            get { return folders.ToArray(); }
-        }
+        internal string Name { get; private set; }
+        internal string OwnerName { get; private set; }
 
         internal string MapToServer(string localPath)
         {
