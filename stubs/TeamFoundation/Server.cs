@@ -42,7 +42,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public bool Is(ItemType type)
         {
-            return type == ItemType.Any || (type == ItemType.Folder) == IsFolder;
+            return Paths.IsOfType(IsFolder, type);
         }
     }
 
@@ -95,6 +95,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public static string Disk(string localPath)
         {
             return localPath.Replace('\\', '/');
+        }
+
+        public static bool IsOfType(bool isFolder, ItemType type)
+        {
+            return type == ItemType.Any || (type == ItemType.Folder) == isFolder;
         }
 
         public static bool Same(string a, string b)

@@ -451,7 +451,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 .ToList();
             if (workspace != null)
                 items.AddRange(workspace.Pending.Where(change => change.ChangeType == ChangeType.Add && Paths.IsUnder(change.ServerItem, serverPath, spec.RecursionType)
-                        && (itemType == ItemType.Any || (itemType == ItemType.Folder) == change.IsFolder) && !items.Any(item => Paths.Same(item.SourceServerItem, change.ServerItem)))
+                        && Paths.IsOfType(change.IsFolder, itemType) && !items.Any(item => Paths.Same(item.SourceServerItem, change.ServerItem)))
                     .Select(change => new ExtendedItem { SourceServerItem = change.ServerItem, LocalItem = change.LocalItem }));
             return items.ToArray();
         }

@@ -85,6 +85,16 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return version == null ? 0 : version.Changeset;
         }
 
+        /// <summary>
+        /// The version a new pending change is based on: the one got into this workspace, else
+        /// the latest.
+        /// </summary>
+        private int baseVersionOf(string serverPath)
+        {
+            int got;
+            return localVersions.TryGetValue(serverPath, out got) ? got : latestVersionOf(serverPath);
+        }
+
         private static void writeFile(string localItem, byte[] content)
         {
             var disk = Paths.Disk(localItem);
@@ -265,8 +275,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     throw new ItemNotFoundException("No file " + serverPath);
                 if (pendingOn(serverPath) != null)
                     continue;
-                int got;
-                Pending.Add(new PendingChange { ServerItem = serverPath, LocalItem = MapToLocal(serverPath), ChangeType = ChangeType.Edit, BaseVersion = localVersions.TryGetValue(serverPath, out got) ? got : latestVersionOf(serverPath) });
+                Pending.Add(new PendingChange { ServerItem = serverPath, LocalItem = MapToLocal(serverPath), ChangeType = ChangeType.Edit, BaseVersion = baseVersionOf(serverPath) });
                 count++;
             }
             return count;
@@ -292,8 +301,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     if (existing != null && existing.ChangeType == ChangeType.Delete)
                         continue;
                     Pending.Remove(existing);
-                    int got;
-                    var change = new PendingChange { ServerItem = item.Path, LocalItem = MapToLocal(item.Path), ChangeType = ChangeType.Delete, IsFolder = item.IsFolder, BaseVersion = localVersions.TryGetValue(item.Path, out got) ? got : latestVersionOf(item.Path) };
+                    var change = new PendingChange { ServerItem = item.Path, LocalItem = MapToLocal(item.Path), ChangeType = ChangeType.Delete, IsFolder = item.IsFolder, BaseVersion = baseVersionOf(item.Path) };
                     Pending.Add(change);
                     count++;
                     if (change.LocalItem == null)
