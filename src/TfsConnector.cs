@@ -1268,8 +1268,8 @@ namespace selsanex.TFSConnector
 
         /// <summary>
         /// Deletes the label by name within the current branch server path. When the deleted
-        /// label's spec compares equal with == to the spec in use, work goes back to the latest
-        /// version.
+        /// label's spec has the same DisplayString as the spec in use, work goes back to the
+        /// latest version.
         /// </summary>
         public bool DeleteLabel(VersionControlLabel label)
         {
@@ -1277,7 +1277,7 @@ namespace selsanex.TFSConnector
             {
                 _vcs.DeleteLabel(label.Name, cTfsInfo.BranchServerPath);
                 var labelVersionSpec = new LabelVersionSpec(label.Name, label.Scope);
-                if (labelVersionSpec == cTfsInfo.ActualVersionSpec)
+                if (labelVersionSpec.DisplayString == cTfsInfo.ActualVersionSpec.DisplayString)
                     cTfsInfo.ActualVersionSpec = VersionSpec.Latest;
                 return true;
             }

@@ -66,8 +66,17 @@ namespace TFSConnector.Tests
             Assert.Equal("v2", TestServer.Read(file));
             Assert.False(connector.SetWorkOnLabelVersion(null));
 
+            Assert.True(connector.CreateLabelAllLatest("R2", "release 2"));
+            Assert.True(connector.SetWorkOnLabelVersion(new LabelVersionSpec(label.Name, label.Scope)));
+            Assert.True(connector.DeleteLabel(connector.GetLabels().Single(other => other.Name == "R2")));
+            server.SecondUserChanges(@"Table\Tab1.txt", "v3");
+            connector.GetLatest();
+            Assert.Equal("v1", TestServer.Read(file));
+
             Assert.True(connector.DeleteLabel(label));
             Assert.Empty(connector.GetLabels());
+            connector.GetLatest();
+            Assert.Equal("v3", TestServer.Read(file));
         }
     }
 }

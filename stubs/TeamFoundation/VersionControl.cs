@@ -63,11 +63,15 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     {
         public static readonly VersionSpec Latest = new LatestVersionSpec();
 
+        public abstract string DisplayString { get; }
+
         internal abstract int? Resolve(TfsServer server, string serverPath);
     }
 
     internal class LatestVersionSpec : VersionSpec
     {
+        public override string DisplayString { get { return "T"; } }
+
         internal override int? Resolve(TfsServer server, string serverPath)
         {
             return server.Latest;
@@ -82,6 +86,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         {
             this.changesetId = changesetId;
         }
+
+        public override string DisplayString { get { return "C" + changesetId; } }
 
         internal override int? Resolve(TfsServer server, string serverPath)
         {
@@ -99,6 +105,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             this.label = label;
             this.scope = scope;
         }
+
+        public override string DisplayString { get { return "L" + label + "@" + scope; } }
 
         internal override int? Resolve(TfsServer server, string serverPath)
         {
