@@ -97,6 +97,18 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return localPath.Replace('\\', '/');
         }
 
+        /// <summary>
+        /// Writes the content to the local file, making its folder.
+        /// </summary>
+        public static void WriteFile(string localPath, byte[] content)
+        {
+            var disk = Disk(localPath);
+            var folder = Path.GetDirectoryName(disk);
+            if (!string.IsNullOrEmpty(folder))
+                Directory.CreateDirectory(folder);
+            File.WriteAllBytes(disk, content ?? new byte[0]);
+        }
+
         public static bool IsOfType(bool isFolder, ItemType type)
         {
             return type == ItemType.Any || (type == ItemType.Folder) == isFolder;

@@ -156,11 +156,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public void DownloadFile(string localFileName)
         {
-            var disk = Paths.Disk(localFileName);
-            var folder = Path.GetDirectoryName(disk);
-            if (!string.IsNullOrEmpty(folder))
-                Directory.CreateDirectory(folder);
-            File.WriteAllBytes(disk, Content ?? new byte[0]);
+            Paths.WriteFile(localFileName, Content);
         }
 
         public Stream DownloadFile()

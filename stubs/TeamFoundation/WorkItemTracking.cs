@@ -58,9 +58,8 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             server = collection.Server;
         }
 
-        public WorkItemStore(string address)
+        public WorkItemStore(string address) : this(new TfsTeamProjectCollection(new Uri(address)))
         {
-            server = TfsServer.Open(address.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? new Uri(address).LocalPath : address);
         }
 
         /// <summary>

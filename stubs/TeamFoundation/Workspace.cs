@@ -95,13 +95,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return localVersions.TryGetValue(serverPath, out got) ? got : latestVersionOf(serverPath);
         }
 
-        private static void writeFile(string localItem, byte[] content)
-        {
-            var disk = Paths.Disk(localItem);
-            Directory.CreateDirectory(Path.GetDirectoryName(disk));
-            File.WriteAllBytes(disk, content ?? new byte[0]);
-        }
-
         public void Refresh()
         {
         }
@@ -141,10 +134,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public WorkingFolder GetWorkingFolderForLocalItem(string localItem)
         {
-            var serverItem = MapToServer(localItem);
-            if (serverItem == null)
-                throw new ItemNotFoundException(localItem + " is not mapped");
-            return folderFor(serverItem);
+            return folderFor(GetServerItemForLocalItem(localItem));
         }
 
         public string TryGetServerItemForLocalItem(string localItem)
@@ -215,7 +205,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                         }
                         if ((options & GetOptions.GetAll) == 0 && isGot && got == itemVersion.Changeset)
                             continue;
-                        writeFile(localItem, itemVersion.Content);
+                        Paths.WriteFile(localItem, itemVersion.Content);
                         localVersions[itemPath] = itemVersion.Changeset;
                     }
                     else if (isGot)
@@ -343,7 +333,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     Directory.CreateDirectory(Paths.Disk(change.LocalItem));
                 else
                 {
-                    writeFile(change.LocalItem, version.Content);
+                    Paths.WriteFile(change.LocalItem, version.Content);
                     localVersions[change.ServerItem] = version.Changeset;
                 }
             }
@@ -389,18 +379,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 if (!conflicts.Any(conflict => Paths.Same(conflict.TargetItem, change.ServerItem)))
                 {
                     var theirs = latestVersionOf(change.ServerItem);
-                    conflicts.Add(new Conflict
-                    {
-                        TargetItem = change.ServerItem,
-                        BaseServerItem = change.ServerItem,
-                        BaseVersion = change.BaseVersion,
-                        TheirServerItem = change.ServerItem,
-                        TheirVersion = theirs,
-                        ResolvedBase = theirs,
-                        SourceLocalItem = change.LocalItem,
-                        MergedFileName = Path.GetTempFileName(),
-                        ContentMergeSummary = new ContentMergeSummary()
-                    });
+                    addConflict(change.ServerItem, change.ServerItem, change.BaseVersion, theirs, change.LocalItem).ResolvedBase = theirs;
                 }
                 found.Add(new CheckinConflict { ServerItem = change.ServerItem });
             }
@@ -499,7 +478,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 var targetItem = server.Find(targetItemPath);
                 if (targetItem == null || !targetItem.ExistsAt(latest))
                 {
-                    writeFile(localItem, sourceNow);
+                    Paths.WriteFile(localItem, sourceNow);
                     Pending.Add(new PendingChange { ServerItem = targetItemPath, LocalItem = localItem, ChangeType = ChangeType.Branch, MergeKey = key });
                     status.NumOperations++;
                     continue;
@@ -512,24 +491,35 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 status.NumOperations++;
                 if (sameContent(targetNow.Content, targetItem.At(mergePoint)))
                 {
-                    writeFile(localItem, sourceNow);
+                    Paths.WriteFile(localItem, sourceNow);
                     continue;
                 }
                 if (!File.Exists(Paths.Disk(localItem)))
-                    writeFile(localItem, targetNow.Content);
-                conflicts.Add(new Conflict
-                {
-                    TargetItem = targetItemPath,
-                    BaseServerItem = item.Path,
-                    BaseVersion = mergePoint,
-                    TheirServerItem = item.Path,
-                    TheirVersion = latest,
-                    SourceLocalItem = localItem,
-                    MergedFileName = Path.GetTempFileName(),
-                    ContentMergeSummary = new ContentMergeSummary()
-                });
+                    Paths.WriteFile(localItem, targetNow.Content);
+                addConflict(targetItemPath, item.Path, mergePoint, latest, localItem);
             }
             return status;
+        }
+
+        /// <summary>
+        /// Records a conflict on the target item between the versions of the other item, with a
+        /// new temporary file for the merge result.
+        /// </summary>
+        private Conflict addConflict(string targetItem, string otherItem, int baseVersion, int theirVersion, string localItem)
+        {
+            var conflict = new Conflict
+            {
+                TargetItem = targetItem,
+                BaseServerItem = otherItem,
+                BaseVersion = baseVersion,
+                TheirServerItem = otherItem,
+                TheirVersion = theirVersion,
+                SourceLocalItem = localItem,
+                MergedFileName = Path.GetTempFileName(),
+                ContentMergeSummary = new ContentMergeSummary()
+            };
+            conflicts.Add(conflict);
+            return conflict;
         }
 
         private static bool sameContent(byte[] content, ItemVersion version)
