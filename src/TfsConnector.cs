@@ -218,7 +218,7 @@ namespace selsanex.TFSConnector
                             }
                             break;
                         case ResultCheckLanguage.Error:
-                            resultInit = ResultInit.WorkfolderIsMapped;
+                            resultInit = ResultInit.UnknownError;
                             return null;
                     }
                     break;
