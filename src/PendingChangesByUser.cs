@@ -48,7 +48,13 @@ namespace selsanex.TFSConnector {
         return true;
       }
 
-      return User.Equals(other.User) && ServerPath.Equals(other.ServerPath);
+      return string.Equals(User, other.User) && ServerPath.Equals(other.ServerPath);
+    }
+
+    /// <see cref="System.Object.Equals(object)"/>
+    public override bool Equals(object obj)
+    {
+      return Equals(obj as PendingChangesByUser);
     }
 
     // If Equals() returns true for a pair of objects 
