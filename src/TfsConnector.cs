@@ -316,7 +316,8 @@ namespace selsanex.TFSConnector
         /// are downloaded at the conflict's changeset versions, and yours is a copy of the local
         /// file. Each file is read as OEM bytes and rewritten as ANSI text for the tool. The user
         /// edits the yours copy in the tool, and after confirmation that copy is converted back to
-        /// OEM bytes and written to the conflict's merged file name.
+        /// OEM bytes and written to the conflict's merged file name. The temp files are deleted
+        /// at the end.
         /// </summary>
         private ResultConflictSolve solveConflictIntern(Conflict conflict)
         {
@@ -349,31 +350,40 @@ namespace selsanex.TFSConnector
             File.WriteAllText(path, unicode3, Encoding.Default);
             try
             {
-                // Example: the template "%1 %2 %3" becomes the base, their and yours paths, each
-                // wrapped in quotes. Waiting for exit keeps the confirmation dialog from appearing
-                // while the tool is still open. When Process.Start returns null because no new
-                // process was started, there is nothing to wait for.
-                Process process = Process.Start(this.ExternalMerger, ExternalMergeParameter.Replace("%1", "\"" + path1 + "\"").Replace("%2", "\"" + path2 + "\"").Replace("%3", "\"" + path + "\""));
-                if (process != null)
-                    process.WaitForExit();
+                try
+                {
+                    // Example: the template "%1 %2 %3" becomes the base, their and yours paths, each
+                    // wrapped in quotes. Waiting for exit keeps the confirmation dialog from appearing
+                    // while the tool is still open. When Process.Start returns null because no new
+                    // process was started, there is nothing to wait for.
+                    Process process = Process.Start(this.ExternalMerger, ExternalMergeParameter.Replace("%1", "\"" + path1 + "\"").Replace("%2", "\"" + path2 + "\"").Replace("%3", "\"" + path + "\""));
+                    if (process != null)
+                        process.WaitForExit();
+                }
+                catch
+                {
+                    // Any failure to start the tool, such as an empty or missing executable path, is
+                    // reported as the tool not being configured.
+                    return ResultConflictSolve.ExternalToolError;
+                }
+                // Answering No leaves the merged file untouched, so the caller's loop still sees the
+                // conflict as unresolved.
+                if (DialogResult.Yes != MessageBox.Show(this._messageQuestionConflictResolved, _messageWarning, MessageBoxButtons.YesNo))
+                    return ResultConflictSolve.NotSolved;
+                string mergedFileName = conflict.MergedFileName;
+                // The edited yours copy is the merge result; it is converted back to OEM bytes before
+                // it replaces the merged file.
+                string oem4 = File.ReadAllText(path, Encoding.Default);
+                byte[] bytes = UnicodeToOem(oem4);
+                File.WriteAllBytes(mergedFileName, bytes);
+                return ResultConflictSolve.Saved;
             }
-            catch
+            finally
             {
-                // Any failure to start the tool, such as an empty or missing executable path, is
-                // reported as the tool not being configured.
-                return ResultConflictSolve.ExternalToolError;
+                // The empty temp files and the prefixed copies are all removed, whatever the outcome.
+                foreach (string tempFile in new[] { tempFileName1, path1, tempFileName2, path2, tempFileName3, path })
+                    File.Delete(tempFile);
             }
-            // Answering No leaves the merged file untouched, so the caller's loop still sees the
-            // conflict as unresolved.
-            if (DialogResult.Yes != MessageBox.Show(this._messageQuestionConflictResolved, _messageWarning, MessageBoxButtons.YesNo))
-                return ResultConflictSolve.NotSolved;
-            string mergedFileName = conflict.MergedFileName;
-            // The edited yours copy is the merge result; it is converted back to OEM bytes before
-            // it replaces the merged file.
-            string oem4 = File.ReadAllText(path, Encoding.Default);
-            byte[] bytes = UnicodeToOem(oem4);
-            File.WriteAllBytes(mergedFileName, bytes);
-            return ResultConflictSolve.Saved;
         }
 
         public ResultMerge MergeCheckIn(string[] target, bool solveConflictInternal)
