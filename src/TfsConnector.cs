@@ -1876,10 +1876,12 @@ namespace selsanex.TFSConnector
         }
 
         /// <summary>
-        /// Releases nothing; the collection, server and workspace objects are left as they are.
+        /// Releases the project collection; the server and workspace objects are left as they are.
         /// </summary>
         public void Dispose()
         {
+            if (_tfsTeamProjectCollection != null)
+                _tfsTeamProjectCollection.Dispose();
         }
     }
 }

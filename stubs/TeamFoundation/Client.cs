@@ -15,7 +15,7 @@ namespace Microsoft.TeamFoundation.Client
         public TeamFoundationServiceException(string message) : base(message) { }
     }
 
-    public class TfsTeamProjectCollection
+    public class TfsTeamProjectCollection : IDisposable
     {
         internal readonly TfsServer Server;
 
@@ -40,6 +40,13 @@ namespace Microsoft.TeamFoundation.Client
         {
             if (!Directory.Exists(Server.Folder))
                 throw new TeamFoundationServiceException("No server at " + Server.Folder);
+        }
+
+        /// <summary>
+        /// Nothing to release: the server lives in this process, behind no connection.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
