@@ -2,7 +2,6 @@
  * Holds query results in two containers: items grouped under one branch path, and pending changes
  * grouped by owner name. Both are plain data with no validation.
  */
-using System.Windows.Forms;
 using Microsoft.TeamFoundation.VersionControl.Client;
 
 namespace selsanex.TFSConnector {
