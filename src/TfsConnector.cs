@@ -229,9 +229,10 @@ namespace selsanex.TFSConnector
         /// <summary>
         /// Fills both tables with identity values and converts them in place through the Win32
         /// calls, so entry i holds the converted value of byte i. The loop then walks both tables
-        /// down from 255. num1 stops at an OEM value whose trip to ANSI and back does not return
-        /// itself, and num2 stops at such an ANSI value. The two are then paired so that each maps
-        /// to the other. Pairing continues until num1 reaches 0, and entry 0 is never changed.
+        /// down from 255. oemIndex stops at an OEM value whose trip to ANSI and back does not
+        /// return itself, and ansiIndex stops at such an ANSI value. The two are then paired so
+        /// that each maps to the other. Pairing continues until oemIndex reaches 0, and entry 0 is
+        /// never changed.
         /// </summary>
         private void createTables()
         {
@@ -244,24 +245,25 @@ namespace selsanex.TFSConnector
             }
             OemToCharBuff(_oem2AnsiTable, _oem2AnsiTable, _oem2AnsiTable.Length);
             CharToOemBuff(_ansi2OemTable, _ansi2OemTable, _ansi2OemTable.Length);
-            int num1 = byte.MaxValue;
-            int num2 = byte.MaxValue;
+            int oemIndex = byte.MaxValue;
+            int ansiIndex = byte.MaxValue;
             while (true)
             {
-                // Skips values that already round-trip; the num1 != 0 guard keeps the index from
-                // going below zero.
-                while (_ansi2OemTable[(int)_oem2AnsiTable[num1]] == num1 && num1 != 0)
-                    --num1;
-                while (_oem2AnsiTable[(int)_ansi2OemTable[num2]] == num2 && num2 != 0)
-                    --num2;
-                if (num1 != 0)
+                // Skips values that already round-trip; the oemIndex != 0 guard keeps the index
+                // from going below zero.
+                while (_ansi2OemTable[_oem2AnsiTable[oemIndex]] == oemIndex && oemIndex != 0)
+                    --oemIndex;
+                while (_oem2AnsiTable[_ansi2OemTable[ansiIndex]] == ansiIndex && ansiIndex != 0)
+                    --ansiIndex;
+                if (oemIndex != 0)
                 {
-                    // Example: if OEM value num1 and ANSI value num2 both fail the round trip,
-                    // afterwards num1 converts to num2 and num2 converts back to num1.
-                    _oem2AnsiTable[num1] = (byte)num2;
-                    _ansi2OemTable[num2] = (byte)num1;
-                    --num1;
-                    --num2;
+                    // Example: if OEM value oemIndex and ANSI value ansiIndex both fail the round
+                    // trip, afterwards oemIndex converts to ansiIndex and ansiIndex converts back to
+                    // oemIndex.
+                    _oem2AnsiTable[oemIndex] = (byte)ansiIndex;
+                    _ansi2OemTable[ansiIndex] = (byte)oemIndex;
+                    --oemIndex;
+                    --ansiIndex;
                 }
                 else
                     break;
@@ -286,7 +288,7 @@ namespace selsanex.TFSConnector
         {
             byte[] bytes = Encoding.Default.GetBytes(value);
             for (int index = 0; index < bytes.Length; ++index)
-                bytes[index] = _ansi2OemTable[(int)bytes[index]];
+                bytes[index] = _ansi2OemTable[bytes[index]];
             return bytes;
         }
 
@@ -297,7 +299,7 @@ namespace selsanex.TFSConnector
         public string GetStringFromByte(byte[] oem)
         {
             for (int index = 0; index < oem.Length; ++index)
-                oem[index] = _oem2AnsiTable[(int)oem[index]];
+                oem[index] = _oem2AnsiTable[oem[index]];
             return Encoding.Default.GetString(oem);
         }
 
@@ -321,33 +323,25 @@ namespace selsanex.TFSConnector
         /// </summary>
         private ResultConflictSolve solveConflictIntern(Conflict conflict)
         {
-            string tempFileName1 = Path.GetTempFileName();
-            FileInfo fileInfo1 = new FileInfo(tempFileName1);
+            string baseTempFileName = Path.GetTempFileName();
+            FileInfo baseTempFileInfo = new FileInfo(baseTempFileName);
             // The prefixed name sits next to the file GetTempFileName created, so it stays unique
             // through the temp name while showing the file's role.
-            string path1 = Path.Combine(fileInfo1.DirectoryName, "Base - " + fileInfo1.Name);
-            VersionSpec versionSpec1 = (VersionSpec)new ChangesetVersionSpec(conflict.BaseVersion);
-            _vcs.GetItem(conflict.BaseServerItem, versionSpec1).DownloadFile(path1);
-            byte[] oem1 = File.ReadAllBytes(path1);
-            string unicode1 = OemToUnicode(oem1);
-            File.WriteAllText(path1, unicode1, Encoding.Default);
-            string tempFileName2 = Path.GetTempFileName();
-            FileInfo fileInfo2 = new FileInfo(tempFileName2);
-            string path2 = Path.Combine(fileInfo2.DirectoryName, "Their - " + fileInfo2.Name);
-            VersionSpec versionSpec2 = (VersionSpec)new ChangesetVersionSpec(conflict.TheirVersion);
-            _vcs.GetItem(conflict.TheirServerItem, versionSpec2).DownloadFile(path2);
-            byte[] oem2 = File.ReadAllBytes(path2);
-            string unicode2 = OemToUnicode(oem2);
-            File.WriteAllText(path2, unicode2, Encoding.Default);
-            string tempFileName3 = Path.GetTempFileName();
-            FileInfo fileInfo3 = new FileInfo(tempFileName3);
-            string path = Path.Combine(fileInfo3.DirectoryName, "Yours - " + fileInfo3.Name);
+            string basePath = Path.Combine(baseTempFileInfo.DirectoryName, "Base - " + baseTempFileInfo.Name);
+            _vcs.GetItem(conflict.BaseServerItem, new ChangesetVersionSpec(conflict.BaseVersion)).DownloadFile(basePath);
+            File.WriteAllText(basePath, OemToUnicode(File.ReadAllBytes(basePath)), Encoding.Default);
+            string theirTempFileName = Path.GetTempFileName();
+            FileInfo theirTempFileInfo = new FileInfo(theirTempFileName);
+            string theirPath = Path.Combine(theirTempFileInfo.DirectoryName, "Their - " + theirTempFileInfo.Name);
+            _vcs.GetItem(conflict.TheirServerItem, new ChangesetVersionSpec(conflict.TheirVersion)).DownloadFile(theirPath);
+            File.WriteAllText(theirPath, OemToUnicode(File.ReadAllBytes(theirPath)), Encoding.Default);
+            string yoursTempFileName = Path.GetTempFileName();
+            FileInfo yoursTempFileInfo = new FileInfo(yoursTempFileName);
+            string yoursPath = Path.Combine(yoursTempFileInfo.DirectoryName, "Yours - " + yoursTempFileInfo.Name);
             // Yours is copied from the local file rather than downloaded, so local edits not yet
             // checked in are part of the merge.
-            File.Copy(conflict.SourceLocalItem, path, true);
-            byte[] oem3 = File.ReadAllBytes(path);
-            string unicode3 = OemToUnicode(oem3);
-            File.WriteAllText(path, unicode3, Encoding.Default);
+            File.Copy(conflict.SourceLocalItem, yoursPath, true);
+            File.WriteAllText(yoursPath, OemToUnicode(File.ReadAllBytes(yoursPath)), Encoding.Default);
             try
             {
                 try
@@ -356,7 +350,7 @@ namespace selsanex.TFSConnector
                     // wrapped in quotes. Waiting for exit keeps the confirmation dialog from appearing
                     // while the tool is still open. When Process.Start returns null because no new
                     // process was started, there is nothing to wait for.
-                    Process process = Process.Start(this.ExternalMerger, ExternalMergeParameter.Replace("%1", "\"" + path1 + "\"").Replace("%2", "\"" + path2 + "\"").Replace("%3", "\"" + path + "\""));
+                    Process process = Process.Start(this.ExternalMerger, ExternalMergeParameter.Replace("%1", "\"" + basePath + "\"").Replace("%2", "\"" + theirPath + "\"").Replace("%3", "\"" + yoursPath + "\""));
                     if (process != null)
                         process.WaitForExit();
                 }
@@ -370,18 +364,15 @@ namespace selsanex.TFSConnector
                 // conflict as unresolved.
                 if (DialogResult.Yes != MessageBox.Show(this._messageQuestionConflictResolved, _messageWarning, MessageBoxButtons.YesNo))
                     return ResultConflictSolve.NotSolved;
-                string mergedFileName = conflict.MergedFileName;
                 // The edited yours copy is the merge result; it is converted back to OEM bytes before
                 // it replaces the merged file.
-                string oem4 = File.ReadAllText(path, Encoding.Default);
-                byte[] bytes = UnicodeToOem(oem4);
-                File.WriteAllBytes(mergedFileName, bytes);
+                File.WriteAllBytes(conflict.MergedFileName, UnicodeToOem(File.ReadAllText(yoursPath, Encoding.Default)));
                 return ResultConflictSolve.Saved;
             }
             finally
             {
                 // The empty temp files and the prefixed copies are all removed, whatever the outcome.
-                foreach (string tempFile in new[] { tempFileName1, path1, tempFileName2, path2, tempFileName3, path })
+                foreach (string tempFile in new[] { baseTempFileName, basePath, theirTempFileName, theirPath, yoursTempFileName, yoursPath })
                     File.Delete(tempFile);
             }
         }
@@ -402,13 +393,13 @@ namespace selsanex.TFSConnector
         {
             try
             {
-                bool flag = false;
+                bool canceled = false;
                 List<Conflict> conflictList = new List<Conflict>();
                 if (resolveConflicts)
                 {
                     // Recursive query, so conflicts anywhere below each path are included.
-                    conflictList.AddRange((IEnumerable<Conflict>)_workspace.QueryConflicts(target, true));
-                    MessageBox.Show(this._messageConflict + (object)conflictList.Count);
+                    conflictList.AddRange(_workspace.QueryConflicts(target, true));
+                    MessageBox.Show(this._messageConflict + conflictList.Count);
                     foreach (Conflict conflict in conflictList)
                     {
                         do
@@ -448,17 +439,17 @@ namespace selsanex.TFSConnector
                                 conflict.Resolution = Resolution.AcceptMerge;
                                 _workspace.ResolveConflict(conflict);
                             }
-                            // No sets the stop flag. Yes repeats the loop for the same conflict,
+                            // No sets canceled. Yes repeats the loop for the same conflict,
                             // starting again with the automatic merge.
                             if (!conflict.IsResolved && DialogResult.No == MessageBox.Show(this._messageConflictNotResolved, _messageWarning, MessageBoxButtons.YesNo))
-                                flag = true;
+                                canceled = true;
                         }
-                        while (!conflict.IsResolved && !flag);
-                        if (flag)
+                        while (!conflict.IsResolved && !canceled);
+                        if (canceled)
                             break;
                     }
                 }
-                if (!flag)
+                if (!canceled)
                     return ResultMerge.OK;
                 return ResultMerge.Canceled;
             }
@@ -490,7 +481,7 @@ namespace selsanex.TFSConnector
         {
             try
             {
-                bool flag = false;
+                bool canceled = false;
                 // Failures reported by the merge itself stop the method before any conflict
                 // handling.
                 if (_workspace.Merge(source, target, null, null, LockLevel.None, RecursionType.Full, MergeOptions.ForceMerge).NumFailures > 0)
@@ -499,12 +490,8 @@ namespace selsanex.TFSConnector
                 if (resolveConflicts)
                 {
                     // Conflicts are looked up under both source and target.
-                    conflictList.AddRange((IEnumerable<Conflict>)_workspace.QueryConflicts(new string[2]
-                    {
-            source,
-            target
-                    }, true));
-                    MessageBox.Show(this._messageConflict + (object)conflictList.Count);
+                    conflictList.AddRange(_workspace.QueryConflicts(new[] { source, target }, true));
+                    MessageBox.Show(this._messageConflict + conflictList.Count);
                     foreach (Conflict conflict in conflictList)
                     {
                         do
@@ -535,14 +522,14 @@ namespace selsanex.TFSConnector
                                 _workspace.ResolveConflict(conflict);
                             }
                             if (!conflict.IsResolved && DialogResult.No == MessageBox.Show(this._messageConflictNotResolved, _messageWarning, MessageBoxButtons.YesNo))
-                                flag = true;
+                                canceled = true;
                         }
-                        while (!conflict.IsResolved && !flag);
-                        if (flag)
+                        while (!conflict.IsResolved && !canceled);
+                        if (canceled)
                             break;
                     }
                 }
-                if (!flag)
+                if (!canceled)
                     return ResultMerge.OK;
                 return ResultMerge.Canceled;
             }
@@ -572,18 +559,14 @@ namespace selsanex.TFSConnector
         {
             try
             {
-                bool flag = false;
+                bool canceled = false;
                 if (_workspace.Merge(source, target, null, null, LockLevel.None, RecursionType.Full, MergeOptions.ForceMerge).NumFailures > 0)
                     return ResultMerge.MergeFailure;
                 List<Conflict> conflictList = new List<Conflict>();
                 if (resolveConflicts)
                 {
-                    conflictList.AddRange((IEnumerable<Conflict>)_workspace.QueryConflicts(new string[2]
-                    {
-            source,
-            target
-                    }, true));
-                    MessageBox.Show(this._messageConflict + (object)conflictList.Count);
+                    conflictList.AddRange(_workspace.QueryConflicts(new[] { source, target }, true));
+                    MessageBox.Show(this._messageConflict + conflictList.Count);
                     foreach (Conflict conflict in conflictList)
                     {
                         do
@@ -614,14 +597,14 @@ namespace selsanex.TFSConnector
                                 _workspace.ResolveConflict(conflict);
                             }
                             if (!conflict.IsResolved && DialogResult.No == MessageBox.Show(this._messageConflictNotResolved, _messageWarning, MessageBoxButtons.YesNo))
-                                flag = true;
+                                canceled = true;
                         }
-                        while (!conflict.IsResolved && !flag);
-                        if (flag)
+                        while (!conflict.IsResolved && !canceled);
+                        if (canceled)
                             break;
                     }
                 }
-                if (flag)
+                if (canceled)
                 {
                     // Recursive undo drops the partial merge so target goes back to its state
                     // before this call; true also updates the local files.
@@ -632,7 +615,7 @@ namespace selsanex.TFSConnector
                 // workspace stays pending.
                 PendingChange[] pendingChanges = _workspace.GetPendingChanges(target, RecursionType.Full).ToArray();
                 if (pendingChanges.Length > 0)
-                    _workspace.CheckIn(pendingChanges, "MERGE " + (object)DateTime.Now);
+                    _workspace.CheckIn(pendingChanges, "MERGE " + DateTime.Now);
                 return ResultMerge.Completed;
             }
             catch (NoMergeRelationshipException)
@@ -1654,7 +1637,7 @@ namespace selsanex.TFSConnector
         {
             try
             {
-                var windowsIdentity = (WindowsIdentity)WindowsIdentity.GetCurrent();
+                var windowsIdentity = WindowsIdentity.GetCurrent();
                 if (windowsIdentity == null) return null;
                 var workspace = _vcs.GetWorkspace("NavisionWorkspace", windowsIdentity.Name);
                 return workspace;
