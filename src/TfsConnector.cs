@@ -639,8 +639,7 @@ namespace selsanex.TFSConnector
             {
                 var itemsInfo = _extendedItemsBranch.FirstOrDefault(extendedItemsBranch => extendedItemsBranch.BranchPath == cTfsInfo.BranchLocalPath);
                 if (itemsInfo == null) return null;
-                var item = itemsInfo.ExtendedItems.FirstOrDefault(extendedItem => filepath == extendedItem.LocalItem);
-                return item;
+                return itemsInfo.ExtendedItems.FirstOrDefault(extendedItem => filepath == extendedItem.LocalItem);
             }
             catch
             {
@@ -793,7 +792,7 @@ namespace selsanex.TFSConnector
             try
             {
                 var myPendingChanges = _workspace.GetPendingChanges(filepath);
-                return myPendingChanges.Count() == 0 ? false : true;
+                return myPendingChanges.Count() != 0;
             }
             catch
             {
@@ -810,7 +809,7 @@ namespace selsanex.TFSConnector
             try
             {
                 var myPendingChanges = _workspace.GetPendingChanges(filepaths);
-                return filepaths.Count() == myPendingChanges.Count() ? true : false;
+                return filepaths.Count() == myPendingChanges.Count();
             }
             catch
             {
@@ -1038,10 +1037,10 @@ namespace selsanex.TFSConnector
                 }
 
                 _workspace.Get(new[] { branchPath }, VersionSpec.Latest, RecursionType.Full, GetOptions.None);
-                int num = _workspace.PendDelete(branchPath, RecursionType.Full);
+                int deleteCount = _workspace.PendDelete(branchPath, RecursionType.Full);
                 // PendDelete returns how many deletes it pended; zero means nothing under the path
                 // could be deleted.
-                if (num == 0)
+                if (deleteCount == 0)
                 {
                     return ResultBranch.CanNotDelete;
                 }
@@ -1095,8 +1094,8 @@ namespace selsanex.TFSConnector
 
                 var itemSpec = new ItemSpec(branchPath, RecursionType.None);
                 var itemSpecs = new[] { itemSpec };
-                var cc = _vcs.GetExtendedItems(itemSpecs, DeletedState.NonDeleted, ItemType.Folder)[0];
-                return cc.Count() > 0 ? cc[0] : null;
+                var folderItems = _vcs.GetExtendedItems(itemSpecs, DeletedState.NonDeleted, ItemType.Folder)[0];
+                return folderItems.Count() > 0 ? folderItems[0] : null;
 
             }
             catch
@@ -1597,11 +1596,11 @@ namespace selsanex.TFSConnector
                     DeletedState.NonDeleted,
                     ItemType.File)[0]);
                 _extendedItemsBranch.Add(extendedItemsBranch);
-                var filtering = checkFilesExist(extendedItemsBranch);
+                var missingFiles = checkFilesExist(extendedItemsBranch);
                 // RecursionType.None because each entry is one file's server path. GetAll
                 // downloads files that the server records as present locally but that are missing
                 // on disk.
-                _workspace.Get(filtering.ToArray(), VersionSpec.Latest, RecursionType.None, GetOptions.GetAll);
+                _workspace.Get(missingFiles.ToArray(), VersionSpec.Latest, RecursionType.None, GetOptions.GetAll);
                 if (!Directory.Exists(cTfsInfo.BranchLocalPath))
                     _workspace.Get(new[] { cTfsInfo.BranchLocalPath }, cTfsInfo.ActualVersionSpec, RecursionType.Full, GetOptions.GetAll);
                 return ResultGetLatest.Updated;
@@ -1639,8 +1638,7 @@ namespace selsanex.TFSConnector
             {
                 var windowsIdentity = WindowsIdentity.GetCurrent();
                 if (windowsIdentity == null) return null;
-                var workspace = _vcs.GetWorkspace("NavisionWorkspace", windowsIdentity.Name);
-                return workspace;
+                return _vcs.GetWorkspace("NavisionWorkspace", windowsIdentity.Name);
             }
             catch
             {
