@@ -832,28 +832,18 @@ namespace selsanex.TFSConnector
                     // Keeps cached items whose local path contains the branch path plus the type
                     // folder, then keeps those whose number lies in the inclusive range. With
                     // firstID 10 and lastID 20, items numbered 10 and 20 are kept and 21 is not.
-                    extendedItemsResult.AddRange((from extendedItem in extendedItemsBranch.ExtendedItems
-                                                  where extendedItem.LocalItem != null
-                                                  where extendedItem.LocalItem.Contains(cTfsInfo.BranchLocalPath + "\\" + navObjectType)
-                                                  select new
-                                                  {
-                                                      extendedItem,
-                                                      info = new FileInfo(extendedItem.LocalItem)
-                                                  } into x
-                                                  select new
-                                                  {
-                                                      // The number comes from StringNumeric applied to the
-                                                      // file name with its extension text removed. If
-                                                      // int.Parse cannot read NumericString, it throws and
-                                                      // the whole method returns null.
-                                                      x,
-                                                      sn = StringNumeric.GetStringNumeric(x.info.Name.Replace(x.info.Extension, string.Empty))
-                                                  }).Select(w => new
-                                                  {
-                                                      w,
-                                                      id = int.Parse(w.sn.NumericString)
-                                                  }).Where(y => firstID <= y.id && lastID >= y.id)
-                                                  .Select(z => z.w.x.extendedItem));
+                    extendedItemsResult.AddRange(from extendedItem in extendedItemsBranch.ExtendedItems
+                                                 where extendedItem.LocalItem != null
+                                                 where extendedItem.LocalItem.Contains(cTfsInfo.BranchLocalPath + "\\" + navObjectType)
+                                                 let info = new FileInfo(extendedItem.LocalItem)
+                                                 // The number comes from StringNumeric applied to the
+                                                 // file name with its extension text removed. If
+                                                 // int.Parse cannot read NumericString, it throws and
+                                                 // the whole method returns null.
+                                                 let sn = StringNumeric.GetStringNumeric(info.Name.Replace(info.Extension, string.Empty))
+                                                 let id = int.Parse(sn.NumericString)
+                                                 where firstID <= id && lastID >= id
+                                                 select extendedItem);
                     return extendedItemsResult.ToArray();
                 }
                 return null;
